@@ -12,7 +12,7 @@ namespace Selteno
     /// serialises every WELROTRAStream call. Public methods take m_oLock before m_oLockBR8, and the
     /// reading thread never holds both at once.
     /// </summary>
-    class CBR8Device : IDisposable
+    public class CBR8Device : IDisposable
     {
         
         WELROTRAStream                         m_oWELROTRAStream;
@@ -408,9 +408,9 @@ namespace Selteno
                         return false;
                     }
 
-                    // readData writes the lost-data count through the ref, while m_oLockBR8 is
+                    // readData writes the lost-data count through the out, while m_oLockBR8 is
                     // held.
-                    m_vf32TempArray = m_oWELROTRAStream.readData(ref m_i32DataLostCount);
+                    m_vf32TempArray = m_oWELROTRAStream.readData(out m_i32DataLostCount);
                 }
             }
             catch (Exception ex)
