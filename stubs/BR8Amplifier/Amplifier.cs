@@ -82,7 +82,7 @@ namespace BR8Amplifier
                             Console.WriteLine("start: " + resolution + "-bit, " + rate + " Hz, " + (1 << channelCode) +
                                 " channels, gain code " + (command[3] >> 4));
                             streaming = true;
-                            streamer = new Thread(() => Stream(link, resolution, rate, channelCode));
+                            streamer = new Thread(() => StreamFrames(link, resolution, rate, channelCode));
                             streamer.Start();
                             break;
                         case 0x02:
@@ -141,7 +141,7 @@ namespace BR8Amplifier
         /// <summary>
         /// Sends every frame that is due by the clock, one a sample period.
         /// </summary>
-        private void Stream(NetworkStream link, int resolution, int rate, int channelCode)
+        private void StreamFrames(NetworkStream link, int resolution, int rate, int channelCode)
         {
             int channels = 1 << channelCode;
             Stopwatch clock = Stopwatch.StartNew();
