@@ -76,5 +76,25 @@ namespace tests
             Assert.False(device.connect("0080980E3977"));
             Assert.Contains("device 0080980E3977:System.Exception: ", device.getLastError());
         }
+
+        [Fact]
+        public void StopBeforeStartFailsAndReconnectOrDisposeClosesTheLink()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Environment.SetEnvironmentVariable("BLUETOOTH_DEVICES", "0080980E3977=127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+
+            CBR8Device device = new CBR8Device(0);
+            Assert.False(device.stop());
+            Assert.True(device.connect("0080980E3977"), device.getLastError());
+            Socket first = listener.AcceptSocket();
+            Assert.True(device.connect("0080980E3977"), device.getLastError());
+            Socket second = listener.AcceptSocket();
+            first.ReceiveTimeout = second.ReceiveTimeout = 5000;
+            Assert.Equal(0, first.Receive(new byte[1]));
+            device.Dispose();
+            Assert.Equal(0, second.Receive(new byte[1]));
+            listener.Stop();
+        }
     }
 }

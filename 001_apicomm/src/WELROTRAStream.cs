@@ -71,11 +71,11 @@ namespace api_comm
                     btClient = null;
                     btAddress = null;
                     btDeviceInfoArray = null;
+                    // Nothing found, so nothing matches: the previous _sr is returned, as below.
+                    return _sr;
                 }
 
 
-                // When discovery finds nothing, the array above has been set to null, so this line
-                // throws and the catch rethrows with the message only.
                 strBTName = new String[btDeviceInfoArray.Length];
                 strBTAddress = new String[btDeviceInfoArray.Length];
                 for (int i = 0; i < btDeviceInfoArray.Length; ++i)
@@ -102,6 +102,8 @@ namespace api_comm
         {
             try
             {
+                // The discovery client is released before the connecting client takes its place.
+                btClient.Dispose();
                 btClient = new BluetoothClient();
 
                 // The pairing uses the fixed PIN "0000" and must come before the connect, or the
@@ -165,6 +167,9 @@ namespace api_comm
                     for (int j = 0; j < _resolution / 8; ++j)
                     {
                         m_RawData[i, j] = _sr.ReadByte();
+                        // ReadByte gives -1 once the link has closed, which is no data byte.
+                        if (m_RawData[i, j] < 0)
+                            throw new EndOfStreamException();
                         _tempRaw[i, j] = m_RawData[i, j];
                     }
 
@@ -337,15 +342,17 @@ namespace api_comm
                 // The first header byte holds 0xF0 plus a counter from 0 to 15.
                 intGetCounter = m_Header[0] - 0xF0; //caculate the received counter number
 
-                // The frame is treated as aligned when the counter is in range or the channel
-                // nibble matches. If neither holds, the code moves one byte at a time until one
-                // does, and counts one lost frame for the whole resync.
-                if (((intMin > intGetCounter) || (intMax < intGetCounter)) && (ChannelSet[m_Header[1] % 16] != _channel))//判斷byte是否有跑掉
+                // The frame is treated as aligned only when the counter is in range and the
+                // channel nibble matches. Otherwise the code moves one byte at a time until both
+                // do, and counts one lost frame for the whole resync.
+                if (((intMin > intGetCounter) || (intMax < intGetCounter)) || (ChannelSet[m_Header[1] % 16] != _channel))//判斷byte是否有跑掉
                 {
-                    while (((intMin > intGetCounter) || (intMax < intGetCounter)) && ChannelSet[(m_Header[1] % 16)] != _channel)
+                    while (((intMin > intGetCounter) || (intMax < intGetCounter)) || ChannelSet[(m_Header[1] % 16)] != _channel)
                     {
                         m_Header[0] = m_Header[1];
                         m_Header[1] = _sr.ReadByte();
+                        if (m_Header[1] < 0)
+                            throw new EndOfStreamException();
                         intGetCounter = m_Header[0] - 0xF0; //caculate the received counter number
                         intLostByte += 1;
                     }

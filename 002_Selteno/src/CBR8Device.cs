@@ -91,7 +91,13 @@ namespace Selteno
                             return false;
                         }
 
+                        // A stream from an earlier connect is closed once another takes its place.
+                        Stream oOldStream = m_oStream;
                         m_oStream = m_oWELROTRAStream.connectBT(m_sBluetoothAddress);
+                        if(oOldStream != null && oOldStream != m_oStream)
+                        {
+                            oOldStream.Close();
+                        }
                     }
                 }
                 catch(Exception ex)
@@ -298,6 +304,13 @@ namespace Selteno
             {
                 // Stop acquisition  
                 m_bIsAcquiring = false;
+
+                // No start has succeeded yet, so there is no reading thread to join.
+                if(m_readingThread == null)
+                {
+                    this.m_sLastError = "Failed to stop device. Acquisition was not started.";
+                    return false;
+                }
             }
 
             // The thread exits only after its current read returns. WELROTRAStream.Stop runs after
@@ -453,12 +466,18 @@ namespace Selteno
         // The bulk of the clean-up code is implemented in Dispose(bool)
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
         {
-            // Only the disposing path stops the device, and only when acquisition is running.
+            // Only the disposing path stops the device, and only when acquisition is running. It
+            // then closes the stream that connect opened.
             if (A_0)
             {
                 if(this.m_bIsAcquiring)
                 {
                     this.stop();
+                }
+
+                if(m_oStream != null)
+                {
+                    m_oStream.Close();
                 }
             }
         }

@@ -139,5 +139,16 @@ namespace InTheHand.Net.Sockets
         {
             return tcpClient.GetStream();
         }
+
+        /// <summary>
+        /// Closes the link, if one was opened.
+        /// </summary>
+        public void Dispose()
+        {
+            if (tcpClient != null)
+            {
+                tcpClient.Close();
+            }
+        }
     }
 }
