@@ -17,7 +17,7 @@ namespace api_comm
         /// Full scale of a signed 24-bit sample, 8388607, used to turn raw counts into a fraction
         /// of the 2.4 reference.
         /// </summary>
-        float floatMathPow = (float)Math.Pow(2, 23) - 1;
+        float floatFullScale = (float)Math.Pow(2, 23) - 1;
 
         /// <summary>
         /// Maps the low nibble of the second header byte to a channel count; nibbles 11 to 15 map
@@ -80,11 +80,11 @@ namespace api_comm
                 strBTAddress = new String[btDeviceInfoArray.Length];
                 for (int i = 0; i < btDeviceInfoArray.Length; ++i)
                 {
-                    String tempAddress = btDeviceInfoArray[i].DeviceAddress.ToString();
+                    String deviceAddress = btDeviceInfoArray[i].DeviceAddress.ToString();
                     // The match is on the address's own ToString form, so the caller must pass the
                     // address in that exact format; when nothing matches, the previous _sr is
                     // returned.
-                    if (tempAddress == tempaddress)
+                    if (deviceAddress == tempaddress)
                     {
                         _sr = _connectBT(btDeviceInfoArray[i].DeviceAddress);
                     }
@@ -135,7 +135,7 @@ namespace api_comm
                     // The second byte uses getTStCommand(0), which gives 0x07, and the two middle
                     // bytes pack the configuration in the same form used by the later gain, notch
                     // and stop commands.
-                    byte[] upCommand = new byte[5] { 0xFE, getTStCommand(0), SetCommand1(Resolution, SampleRate), SetCommand2(Channel, Gain), 0xFF };
+                    byte[] upCommand = new byte[5] { 0xFE, getTStCommand(0), GetResolutionRateCommand(Resolution, SampleRate), GetGainChannelCommand(Channel, Gain), 0xFF };
                     _sr.Write(upCommand, 0, 5);
                 }
             }
@@ -149,20 +149,19 @@ namespace api_comm
         {
             try
             {
-                int ByteLost = ReadHeaderAndCheckCounter();
-                DataLost = ByteLost;
+                DataLost = ReadHeaderAndCheckCounter();
 
                 // With 64 channels the frame carries one extra value, so 65 values are read and
                 // returned.
-                int _CHANNEL = (_channel == 64) ? (_channel + 1) : _channel;
-                m_Data = new float[_CHANNEL];
+                int valueCount = (_channel == 64) ? (_channel + 1) : _channel;
+                m_Data = new float[valueCount];
                 // Bytes per value are 3 at 24-bit and 2 at 16-bit; any other resolution gives a
                 // different byte count and breaks the frame layout.
-                m_RawData = new int[_CHANNEL, _resolution / 8];
-                _tempRaw = new int[_CHANNEL, _resolution / 8];
+                m_RawData = new int[valueCount, _resolution / 8];
+                _tempRaw = new int[valueCount, _resolution / 8];
                 int tempInt;
 
-                for (int i = 0; i < _CHANNEL; ++i)
+                for (int i = 0; i < valueCount; ++i)
                 {
                     for (int j = 0; j < _resolution / 8; ++j)
                     {
@@ -188,7 +187,7 @@ namespace api_comm
                     else
                         tempInt = _tempRaw[i, 0] * 65536 + _tempRaw[i, 1] * 256;
                     // For example, 8388607 counts gives 2.4 before the division by 1365.
-                    m_Data[i] = 2.4f * tempInt / floatMathPow;
+                    m_Data[i] = 2.4f * tempInt / floatFullScale;
                     m_Data[i] = m_Data[i] / 1365;
 
                 }
@@ -213,8 +212,8 @@ namespace api_comm
                     // Command byte 0x02 resends the full configuration with the new gain, so
                     // resolution, rate and channel count must already have been set by Start.
                     byte[] upCommand = new byte[5] { 0xFE, 0x02, 0x00, 0x00, 0xFF };
-                    upCommand[2] = SetCommand1(_resolution, _samplerate);
-                    upCommand[3] = SetCommand2(_channel, _gain);
+                    upCommand[2] = GetResolutionRateCommand(_resolution, _samplerate);
+                    upCommand[3] = GetGainChannelCommand(_channel, _gain);
 
                     _sr.Write(upCommand, 0, 5);
                     _sr.Flush();
@@ -241,14 +240,14 @@ namespace api_comm
                             // For the notch commands, byte 2 chooses the frequency, 0 for 60 Hz
                             // and 1 for 50 Hz, instead of carrying the resolution and rate.
                             upCommand = new byte[] { 0xFE, 0x05, 0x00, 0x00, 0xFF };
-                            upCommand[3] = SetCommand2(_channel, _gain);
+                            upCommand[3] = GetGainChannelCommand(_channel, _gain);
                             _sr.Write(upCommand, 0, 5);
                             _sr.Flush();
                         }
                         else // Change Notch Filter to 50 Hz
                         {
                             upCommand = new byte[] { 0xFE, 0x05, 0x01, 0x00, 0xFF };
-                            upCommand[3] = SetCommand2(_channel, _gain);
+                            upCommand[3] = GetGainChannelCommand(_channel, _gain);
                             _sr.Write(upCommand, 0, 5);
                             _sr.Flush();
                         }
@@ -256,8 +255,8 @@ namespace api_comm
                     else // Change Notch Filter to None
                     {
                         upCommand = new byte[] { 0xFE, 0x04, 0x00, 0x00, 0xFF };
-                        upCommand[2] = SetCommand1(_resolution, _samplerate);
-                        upCommand[3] = SetCommand2(_channel, _gain);
+                        upCommand[2] = GetResolutionRateCommand(_resolution, _samplerate);
+                        upCommand[3] = GetGainChannelCommand(_channel, _gain);
                         _sr.Write(upCommand, 0, 5);
                         _sr.Flush();
                     }
@@ -281,7 +280,7 @@ namespace api_comm
                 }
                 // If no stream is open, or the reply header does not match, the values from the
                 // previous call are returned unchanged.
-                return (this.ImpedanceByte);
+                return this.ImpedanceByte;
             }
             catch (Exception ex)
             {
@@ -316,7 +315,7 @@ namespace api_comm
             {
                 // Sends the stop command first; the stream is then disposed, so Start must be
                 // given a new stream afterwards.
-                byte[] upCommand = new byte[5] { 0xFE, 0x00, SetCommand1(_resolution, _samplerate), SetCommand2(_channel, _gain), 0xFF };
+                byte[] upCommand = new byte[5] { 0xFE, 0x00, GetResolutionRateCommand(_resolution, _samplerate), GetGainChannelCommand(_channel, _gain), 0xFF };
                 _sr.Write(upCommand, 0, 5);
                 _sr.Flush();
 
@@ -370,15 +369,15 @@ namespace api_comm
             }
         }
 
-        private void setLeadOnOff(System.IO.Stream sr, int m_Channel)
+        private void setLeadOnOff(Stream sr, int Channel)
         {
             try
             {
-                this.ChannelEnable = new bool[m_Channel];
+                this.ChannelEnable = new bool[Channel];
 
                 // The trailer length is channel count / 8 above 16 channels, for example 8 bytes
                 // at 64 channels, and 2 bytes otherwise.
-                for (int i = 0; i < ((m_Channel > 16) ? (m_Channel / 8) : 2); ++i)
+                for (int i = 0; i < ((Channel > 16) ? (Channel / 8) : 2); ++i)
                 {
                     sr.ReadByte();
                 }
@@ -410,7 +409,7 @@ namespace api_comm
             return TST;
         }
 
-        private Byte SetCommand1(int Resolution, int SampleRate)
+        private Byte GetResolutionRateCommand(int Resolution, int SampleRate)
         {
             int Temp_Resolution;
             if (Resolution == 24)
@@ -424,14 +423,14 @@ namespace api_comm
 
             // Sample rate and channel count are sent as log2, for example 1024 gives 10; values
             // that are not powers of two are rounded down.
-            int Temp_SampleRate = (int)Math.Log((double)SampleRate, 2);
+            int Temp_SampleRate = (int)Math.Log(SampleRate, 2);
 
             // The resolution flag goes in the high nibble and log2 of the sample rate in the low
             // nibble, so the rate must stay at or below 2^15.
             return (Byte)((Temp_Resolution << 4) + Temp_SampleRate);
         }
 
-        private byte SetCommand2(int Channel, int Gain)
+        private byte GetGainChannelCommand(int Channel, int Gain)
         {
             int Temp_Gain;
             if (Gain == 6)
@@ -443,7 +442,7 @@ namespace api_comm
             else
                 Temp_Gain = Gain;
 
-            int Temp_Channel = (int)Math.Log((double)Channel, 2);
+            int Temp_Channel = (int)Math.Log(Channel, 2);
 
             return (Byte)((Temp_Gain << 4) + Temp_Channel);
         }
