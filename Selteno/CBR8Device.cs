@@ -28,7 +28,7 @@ namespace Selteno
         /// Sizes the scratch array in the constructor. start replaces it with the caller's channel
         /// count, which getData then uses as the stride.
         /// </summary>
-        int                               m_ui32ChannelCount = 8;
+        int                               m_i32ChannelCount = 8;
         UInt32                            m_ui32SamplingRate;
         String                            m_sBluetoothAddress;
         UInt32                            m_ui32Resolution;
@@ -61,7 +61,7 @@ namespace Selteno
 
             m_oWELROTRAStream = new WELROTRAStream();
             
-            m_vf32TempArray = new float[m_ui32ChannelCount];
+            m_vf32TempArray = new float[m_i32ChannelCount];
 
             m_ui32Index = ui32Index;
         }
@@ -171,7 +171,7 @@ namespace Selteno
             {
                 m_ui32Resolution = ui32Resolution;
                 m_ui32SamplingRate = ui32SampleRate;
-                m_ui32ChannelCount = (Int32)ui32ChannelCount;
+                m_i32ChannelCount = (Int32)ui32ChannelCount;
                 m_i32Gain = i32Gain;
 
                 try
@@ -187,7 +187,7 @@ namespace Selteno
 
                         // Start acquisition 
                         m_oWELROTRAStream.Start(m_oStream, (Int32)m_ui32Resolution, (Int32)m_ui32SamplingRate, 
-                            m_ui32ChannelCount, m_i32Gain);
+                            m_i32ChannelCount, m_i32Gain);
                     }
                 }
                 catch (Exception ex)
@@ -256,7 +256,7 @@ namespace Selteno
         {
             lock (m_oLock)
             {
-                return (Int32)this.m_i32DataLostCount;
+                return this.m_i32DataLostCount;
             }
         }
 
@@ -281,10 +281,10 @@ namespace Selteno
                 {
                     // Samples are laid out one after another. With 8 channels, sample 2 starts at
                     // float offset 16, and 4 samples fill 32 floats.
-                    IntPtr vIntPtr = new IntPtr(vf32Data + (m_ui32ChannelCount * i32SampleIndex));
+                    IntPtr vIntPtr = new IntPtr(vf32Data + (m_i32ChannelCount * i32SampleIndex));
 
                     // Each queued array must hold at least the channel count values.
-                    System.Runtime.InteropServices.Marshal.Copy(this.m_aSamples.Dequeue(), 0, vIntPtr, m_ui32ChannelCount);
+                    Marshal.Copy(this.m_aSamples.Dequeue(), 0, vIntPtr, m_i32ChannelCount);
                 }
             }
 
@@ -375,9 +375,7 @@ namespace Selteno
                 }
             }
                 
-            IntPtr sourcePtr = new IntPtr(pvi32Array);
-
-            System.Runtime.InteropServices.Marshal.Copy( impedanceOffline, 0, sourcePtr, impedanceOffline.Length );
+            Marshal.Copy( impedanceOffline, 0, new IntPtr(pvi32Array), impedanceOffline.Length );
             
             return true;
         }
@@ -464,11 +462,11 @@ namespace Selteno
         }
 
         // The bulk of the clean-up code is implemented in Dispose(bool)
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool bDisposing)
         {
             // Only the disposing path stops the device, and only when acquisition is running. It
             // then closes the stream that connect opened.
-            if (A_0)
+            if (bDisposing)
             {
                 if(this.m_bIsAcquiring)
                 {
